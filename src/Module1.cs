@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using System.Management;
 
-internal class Module1 {
+internal partial class Module1 {
 
     [DllImport("mil.dll", EntryPoint = "MsysAllocW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -27,6 +27,14 @@ internal class Module1 {
     [DllImport("mil.dll", EntryPoint = "MappAllocW", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern unsafe long MappAllocW(char* ServerDescriptor, long InitFlag, long* ContextAppIdPtr);
+
+    [DllImport("mil.dll", EntryPoint = "MappFree", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void MappFree(long ContextAppId);
+
+    [DllImport("mil.dll", EntryPoint = "MsysFree", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    internal static extern void MsysFree(long SystemId);
 
     [DllImport("ws2_32.dll", EntryPoint = "ntohl", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]

@@ -497,6 +497,67 @@ namespace NorveRen
         }
 
 
+        public static void Main()
+        {
+            Run(new NorveRenWinService(false));
+        }
+
+        // Answers one client request line, then closes the connection:
+        //    Discover 1|0, CameraLost BoardType SystemNum MacHigh MacLow, AddEvent NAME, RemoveEvent NAME.
+        public void HandleConnection(object Obj)
+        {
+            TcpClient client = (TcpClient)Obj;
+            try
+            {
+                NetworkStream stream = client.GetStream();
+                string line = new System.IO.StreamReader(stream, System.Text.Encoding.ASCII).ReadLine() ?? "";
+                string[] request = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                CGigeHandler handler = CGigeHandler.GetInstance();
+                string reply = null;
+                enBoardType boardType;
+                int systemNum;
+                uint macHigh, macLow;
+
+                if (Environment.UserInteractive)
+                {
+                    Console.WriteLine("Request: " + line);
+                }
+
+                if (request.Length == 2 && request[0] == "Discover" && (request[1] == "1" || request[1] == "0"))
+                {
+                    reply = handler.Discover(request[1] == "1");
+                }
+                else if (request.Length == 5 && request[0] == "CameraLost"
+                    && Enum.TryParse(request[1], out boardType) && Enum.IsDefined(typeof(enBoardType), boardType)
+                    && int.TryParse(request[2], out systemNum) && uint.TryParse(request[3], out macHigh) && uint.TryParse(request[4], out macLow))
+                {
+                    handler.CameraLost(boardType, systemNum, macHigh, macLow);
+                    reply = "OK";
+                }
+                else if (request.Length == 2 && request[0] == "AddEvent")
+                {
+                    handler.AddEvent(request[1]);
+                    reply = "OK";
+                }
+                else if (request.Length == 2 && request[0] == "RemoveEvent")
+                {
+                    handler.RemoveEvent(request[1]);
+                    reply = "OK";
+                }
+
+                byte[] bytes = System.Text.Encoding.ASCII.GetBytes((reply ?? "ERROR") + "\n");
+                stream.Write(bytes, 0, bytes.Length);
+            }
+            catch (Exception exception)
+            {
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
+            }
+            finally
+            {
+                client.Close();
+            }
+        }
+
         private void InitializeComponent()
         {
             this.CanPauseAndContinue = true;
