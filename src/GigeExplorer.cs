@@ -96,6 +96,9 @@ internal partial class Module1 {
         return (Block == null ? Marshal.AllocHGlobal(Size) : Marshal.ReAllocHGlobal((IntPtr)Block, (IntPtr)Size)).ToPointer();
     }
 
+    /// <summary>
+    /// Frees the MIL systems and empties the camera list.
+    /// </summary>
     static unsafe void FreeSystems(CGigeExplorer* Explorer) {
         for (int i = 0; i < Explorer->SystemCount; i++) {
             MsysFree(Explorer->Systems[i].SystemId);
