@@ -117,10 +117,6 @@ partial class CGigeHandler
       {
          Module1.StopExplorer(m_Explorer);
 
-         // Clients are signalled before the file is rewritten, so a client that wakes at once may
-         // still read the previous file.
-         SetEvents();
-
          lock (this)
          {
             string homeDirectory = Environment.GetEnvironmentVariable("MIL_XML_REPOSITORY");
@@ -132,17 +128,29 @@ partial class CGigeHandler
             {
                // Any existing file is deleted first, and a new file is written with the whole
                // camera list, so the file never holds two lists.
-               if (File.Exists(path))
+               try
                {
-                  File.Delete(path);
-               }
+                  if (File.Exists(path))
+                  {
+                     File.Delete(path);
+                  }
 
-               // Create the new file
-               StreamWriter sw = new StreamWriter(path);
-               sw.Write(data);
-               sw.Close();
+                  // Create the new file
+                  using (StreamWriter sw = new StreamWriter(path))
+                  {
+                     sw.Write(data);
+                  }
+               }
+               catch (Exception e)
+               {
+                  EventLog.WriteEntry("NorveRen", e.ToString(), EventLogEntryType.Error);
+               }
             }
          }
+
+         // Clients are signalled once the file is rewritten, so a client that wakes at once reads
+         // the new list.
+         SetEvents();
       }
 
       return data;
@@ -184,7 +192,7 @@ partial class CGigeHandler
 
          data = GetCameraData();
 
-         // The cache, the client signal and the file rewrite follow the same order and rules as in
+         // The cache, the file rewrite and the client signal follow the same order and rules as in
          // Discover.
          m_XmlContent = String.Copy(data);
 
@@ -200,25 +208,33 @@ partial class CGigeHandler
       {
          Module1.StopExplorer(m_Explorer);
 
-         SetEvents();
-
          lock (this)
          {
             string homeDirectory = Environment.GetEnvironmentVariable("MIL_XML_REPOSITORY");
             string path = homeDirectory + @"\Matrox" + @"\mtxgevinfo.xml";
             if ((path != null) && (data != null))
             {
-               if (File.Exists(path))
+               try
                {
-                  File.Delete(path);
-               }
+                  if (File.Exists(path))
+                  {
+                     File.Delete(path);
+                  }
 
-               // Create the new file
-               StreamWriter sw = new StreamWriter(path);
-               sw.Write(data);
-               sw.Close();
+                  // Create the new file
+                  using (StreamWriter sw = new StreamWriter(path))
+                  {
+                     sw.Write(data);
+                  }
+               }
+               catch (Exception e)
+               {
+                  EventLog.WriteEntry("NorveRen", e.ToString(), EventLogEntryType.Error);
+               }
             }
          }
+
+         SetEvents();
       }
    }
 
@@ -397,11 +413,10 @@ partial class CGigeHandler
       try
       {
          string[] ValueNames = Key.GetValueNames();
-         // The loop stops at the first match. Comparison is exact and case-sensitive, although
-         // registry value names are not.
+         // The loop stops at the first match. Comparison ignores case, as registry value names do.
          for (int i = 0; i < ValueNames.Length && !Result; i++)
          {
-            if (ValueNames[i] == ValueName)
+            if (String.Compare(ValueNames[i], ValueName, StringComparison.OrdinalIgnoreCase) == 0)
                Result = true;
          }
       }
@@ -489,13 +504,18 @@ partial class CGigeHandler
          exception = e;
 
       }
+      finally
+      {
+         if (keyServiceParameters != null)
+            keyServiceParameters.Close();
+      }
       if (exception != null)
       {
          EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
+         theError = -1;
       }
 
-      // theError is never changed, so this method always returns 0; failures only show in the
-      // event log.
+      // 0 on success, -1 when a parameter could not be read; the error is in the event log.
       return theError;
    }
 
@@ -665,21 +685,23 @@ partial class CGigeHandler
 
       try
       {
-         ManagementClass mc = new ManagementClass("Win32_OperatingSystem");
-         ManagementObjectCollection moc = mc.GetInstances();
-         // Each instance is copied into the one-slot array before it is read. With
-         // Win32_OperatingSystem there is normally one instance, so only index 0 is used.
-         ManagementObject[] a = new ManagementObject[1];
-
-         for (int i = 0; i < moc.Count; i++)
+         using (ManagementClass mc = new ManagementClass("Win32_OperatingSystem"))
+         using (ManagementObjectCollection moc = mc.GetInstances())
          {
-            moc.CopyTo(a, i);
+            // Each instance is copied into the one-slot array before it is read. With
+            // Win32_OperatingSystem there is normally one instance, so only index 0 is used.
+            ManagementObject[] a = new ManagementObject[1];
 
-            System.ValueType datetime = ParseCIMDateTime(a[0]["LastBootUpTime"].ToString());
-            // A DateTime.MinValue or null parse result leaves upTime at zero.
-            if ((datetime != null) && ((DateTime)datetime != DateTime.MinValue))
+            for (int i = 0; i < moc.Count; i++)
             {
-               upTime = DateTime.Now - (DateTime)datetime;
+               moc.CopyTo(a, i);
+
+               System.ValueType datetime = ParseCIMDateTime(a[0]["LastBootUpTime"].ToString());
+               // A DateTime.MinValue or null parse result leaves upTime at zero.
+               if ((datetime != null) && ((DateTime)datetime != DateTime.MinValue))
+               {
+                  upTime = DateTime.Now - (DateTime)datetime;
+               }
             }
          }
       }

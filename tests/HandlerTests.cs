@@ -108,6 +108,19 @@ public class HandlerTests : IDisposable
          handler.Discover(false);
          Assert.True(client.WaitOne(0));
 
+         // The file is written under the handler's lock: while the test holds it, no client wakes.
+         client.Reset();
+         Env.Cameras(Env.A, Env.B, Env.D);
+         Thread discovery = new Thread(() => handler.Discover(false));
+         lock (handler)
+         {
+            discovery.Start();
+            Assert.False(client.WaitOne(1000));
+         }
+         Assert.True(client.WaitOne(5000));
+         Assert.Contains("00-1A-2B-3C-4D-61", Env.Xml());
+         discovery.Join();
+
          using (EventWaitHandle missing = new EventWaitHandle(false, EventResetMode.ManualReset, "NorveRenTestMissing"))
          {
             handler.Discover(false);

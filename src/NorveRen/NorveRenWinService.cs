@@ -222,6 +222,7 @@ namespace NorveRen
                             {
                                 Console.WriteLine("Client refused, service has not yet complete MappAlloc().");
                             }
+                            connectionClient.Close();
                         }
                     }
                     else
