@@ -61,15 +61,15 @@ internal partial class Module1 {
     /// size whatever buffer the caller supplies.
     /// </summary>
     internal static unsafe int ConvertMbsToWideBuffer(ulong* _PtNumOfCharConverted, char* _Dest, sbyte* _Source, ulong _MaxCount) {
-        return mbstowcs_s(_PtNumOfCharConverted, _Dest, (ulong)200, _Source, _MaxCount);
+        return mbstowcs_s(_PtNumOfCharConverted, _Dest, 200, _Source, _MaxCount);
     }
 
     /// <summary>
-    /// These overloads always supply the same fixed first argument, 268435456, so callers cannot
+    /// These overloads always supply the same fixed first argument, M_DEFAULT, so callers cannot
     /// choose a different context or application id.
     /// </summary>
     internal static unsafe long MsysAllocW(char* SystemDescriptor, long SystemNum, long InitFlag, long* SystemIdPtr) {
-        return MsysAllocW(268435456L, SystemDescriptor, SystemNum, InitFlag, SystemIdPtr);
+        return MsysAllocW(M_DEFAULT, SystemDescriptor, SystemNum, InitFlag, SystemIdPtr);
     }
 
     /// <summary>
@@ -81,11 +81,11 @@ internal partial class Module1 {
     }
 
     internal static unsafe long MappInquire(long InquireType, void* UserVarPtr) {
-        return MappInquire(268435456L, InquireType, UserVarPtr);
+        return MappInquire(M_DEFAULT, InquireType, UserVarPtr);
     }
 
     internal static void MappControl(long ControlType, long ControlFlag) {
-        MappControl(268435456L, ControlType, ControlFlag);
+        MappControl(M_DEFAULT, ControlType, ControlFlag);
     }
 
     /// <summary>
@@ -98,8 +98,6 @@ internal partial class Module1 {
             // A null Addr throws here and is caught below. The method then returns null rather
             // than "", so callers must handle both.
             byte[] AddrBytes = Addr.GetAddressBytes();
-            PhysAddrString = new string(new char[1]);
-
             PhysAddrString = "";
 
             for (int i = 0; i < AddrBytes.GetLength(0); i++) {
