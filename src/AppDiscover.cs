@@ -85,9 +85,9 @@ partial class CGigeHandler
       string data = null;
       try
       {
-         // StartExplorer is always paired with StopExplorer in the finally block, so the explorer
-         // is stopped even when the discovery throws.
-         Module1.StartExplorer(m_Explorer);
+         // LockExplorer is always paired with UnlockExplorer in the finally block, so the explorer
+         // is unlocked even when the discovery throws.
+         Module1.LockExplorer(m_Explorer);
 
          // When ClearList is true the explorer is reset and debug mode is turned on; otherwise
          // only streaming is enabled, and the existing list is kept.
@@ -115,7 +115,7 @@ partial class CGigeHandler
 
       finally
       {
-         Module1.StopExplorer(m_Explorer);
+         Module1.UnlockExplorer(m_Explorer);
 
          lock (this)
          {
@@ -180,15 +180,15 @@ partial class CGigeHandler
          if (Environment.UserInteractive)
             Console.WriteLine("About flag CameraLost");
 
-         Module1.StartExplorer(m_Explorer);
+         Module1.LockExplorer(m_Explorer);
 
          // The lost camera's MAC is passed as two halves: the 16 high bits in CameraMacHigh and
          // the 32 low bits in CameraMacLow.
-         Module1.SetBoardOption(m_Explorer, BoardType, SystemNum, CameraMacHigh, CameraMacLow);
+         Module1.SetLostCamera(m_Explorer, BoardType, SystemNum, CameraMacHigh, CameraMacLow);
 
-         // CloseExplorer runs before the camera data is read, and StopExplorer still runs
+         // RemoveLostCamera runs before the camera data is read, and UnlockExplorer still runs
          // afterwards in the finally block.
-         Module1.CloseExplorer(m_Explorer);
+         Module1.RemoveLostCamera(m_Explorer);
 
          data = GetCameraData();
 
@@ -206,7 +206,7 @@ partial class CGigeHandler
 
       finally
       {
-         Module1.StopExplorer(m_Explorer);
+         Module1.UnlockExplorer(m_Explorer);
 
          lock (this)
          {
@@ -528,9 +528,9 @@ partial class CGigeHandler
    {
       try
       {
-         // The collection is changed between StartExplorer and StopExplorer, which makes the same
+         // The collection is changed between LockExplorer and UnlockExplorer, which makes the same
          // bracket as SetEvents, where the list is enumerated.
-         Module1.StartExplorer(m_Explorer);
+         Module1.LockExplorer(m_Explorer);
          m_EventNames.Add(EventName);
       }
       catch (Exception e)
@@ -540,7 +540,7 @@ partial class CGigeHandler
 
       finally
       {
-         Module1.StopExplorer(m_Explorer);
+         Module1.UnlockExplorer(m_Explorer);
       }
    }
 
@@ -553,7 +553,7 @@ partial class CGigeHandler
    {
       try
       {
-         Module1.StartExplorer(m_Explorer);
+         Module1.LockExplorer(m_Explorer);
          m_EventNames.Remove(EventName);
       }
       catch (Exception e)
@@ -563,7 +563,7 @@ partial class CGigeHandler
 
       finally
       {
-         Module1.StopExplorer(m_Explorer);
+         Module1.UnlockExplorer(m_Explorer);
       }
    }
 
@@ -579,7 +579,7 @@ partial class CGigeHandler
       EventWaitHandle eventWaitHandle = null;
       try
       {
-         Module1.StartExplorer(m_Explorer);
+         Module1.LockExplorer(m_Explorer);
 
          // Failed names are collected first and removed after the loop, because removing from
          // m_EventNames during foreach would throw.
@@ -621,7 +621,7 @@ partial class CGigeHandler
 
       finally
       {
-         Module1.StopExplorer(m_Explorer);
+         Module1.UnlockExplorer(m_Explorer);
       }
    }
 

@@ -26,7 +26,7 @@ internal struct CGigeCamera {
 
 /// <summary>
 /// The GigE explorer: lives in unmanaged memory and is only reached through the Module1 statics
-/// below. Lock holds a GCHandle to the object taken by StartExplorer.
+/// below. Lock holds a GCHandle to the object taken by LockExplorer.
 /// </summary>
 internal unsafe struct CGigeExplorer {
     public IntPtr Lock;
@@ -111,11 +111,11 @@ internal partial class Module1 {
         Explorer->CameraCount = 0;
     }
 
-    internal static unsafe void StartExplorer(CGigeExplorer* Explorer) {
+    internal static unsafe void LockExplorer(CGigeExplorer* Explorer) {
         Monitor.Enter(GCHandle.FromIntPtr(Explorer->Lock).Target);
     }
 
-    internal static unsafe void StopExplorer(CGigeExplorer* Explorer) {
+    internal static unsafe void UnlockExplorer(CGigeExplorer* Explorer) {
         Monitor.Exit(GCHandle.FromIntPtr(Explorer->Lock).Target);
     }
 
@@ -176,16 +176,16 @@ internal partial class Module1 {
     }
 
     /// <summary>
-    /// Records the camera that is lost; CloseExplorer takes it out of the list.
+    /// Records the camera that is lost; RemoveLostCamera takes it out of the list.
     /// </summary>
-    internal static unsafe void SetBoardOption(CGigeExplorer* Explorer, enBoardType BoardType, int SystemNum, UInt32 CameraMacHigh, UInt32 CameraMacLow) {
+    internal static unsafe void SetLostCamera(CGigeExplorer* Explorer, enBoardType BoardType, int SystemNum, UInt32 CameraMacHigh, UInt32 CameraMacLow) {
         Explorer->LostCamera.BoardType = BoardType;
         Explorer->LostCamera.SystemNum = SystemNum;
         Explorer->LostCamera.MacHigh = CameraMacHigh;
         Explorer->LostCamera.MacLow = CameraMacLow;
     }
 
-    internal static unsafe void CloseExplorer(CGigeExplorer* Explorer) {
+    internal static unsafe void RemoveLostCamera(CGigeExplorer* Explorer) {
         CGigeCamera* Lost = &Explorer->LostCamera;
         int Kept = 0;
         for (int i = 0; i < Explorer->CameraCount; i++) {
