@@ -37,7 +37,7 @@ class ServiceParameters
 //******************************************************************************
 partial class CGigeHandler
 {
-   private static Object m_Instance = null;
+   private static CGigeHandler m_Instance = null;
 
    public int syncPoint = 0;
    private bool m_IsInitialized;
@@ -328,7 +328,7 @@ partial class CGigeHandler
    public static CGigeHandler GetInstance()
    {
       // Returns null until m_Instance has been set.
-      return ((CGigeHandler)m_Instance);
+      return m_Instance;
    }
 
    //******************************************************************************
@@ -338,19 +338,13 @@ partial class CGigeHandler
    //******************************************************************************
    public static void OnTimer(Object source, ElapsedEventArgs e)
    {
-      Exception exception = null;
       try
       {
          // Timer ticks do no discovery while the explorer reports no MIL application.
-         if (((CGigeHandler)m_Instance).IsMilAppAllocated())
-            ((CGigeHandler)m_Instance).DiscoveryTimerProc();
+         if (m_Instance.IsMilAppAllocated())
+            m_Instance.DiscoveryTimerProc();
       }
-      catch (Exception e1)
-      {
-         exception = e1;
-      }
-
-      if (exception != null)
+      catch (Exception exception)
       {
          EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
       }
@@ -363,8 +357,6 @@ partial class CGigeHandler
    //******************************************************************************
    public void OnLanStatusChange([MarshalAs(UnmanagedType.U1)] bool StatusDeviceAttached)
    {
-      Exception exception = null;
-
       try
       {
          // A link loss triggers a discovery at once; a link gain only speeds up the timer.
@@ -374,27 +366,21 @@ partial class CGigeHandler
          }
          else //Device Inserted
          {
-            ServiceParameters parameters = m_ServiceParameters;
             // With the boost enabled, the timer switches to the short period for
             // LinkStatusChangeDiscoveryCount ticks. With the defaults that is 5000 ms for 6 ticks.
-            if (parameters.LinkStatusChangeDiscoveryPeriodBoost != 0)
+            if (m_ServiceParameters.LinkStatusChangeDiscoveryPeriodBoost != 0)
             {
-               m_DeviceAttachCounter = parameters.LinkStatusChangeDiscoveryCount;
+               m_DeviceAttachCounter = m_ServiceParameters.LinkStatusChangeDiscoveryCount;
                // This interval is already in milliseconds, because UpdateParameters multiplied it
                // by 1000.
-               m_DiscoveryTimer.Interval = parameters.LinkStatusChangeDiscoveryPeriod;
+               m_DiscoveryTimer.Interval = m_ServiceParameters.LinkStatusChangeDiscoveryPeriod;
             }
          }
 
          if (Environment.UserInteractive)
             Console.WriteLine("CGigeHandler::OnLanStatusChange {0}", StatusDeviceAttached ? "Connected" : "Disconnected");
       }
-      catch (Exception e)
-      {
-         exception = e;
-      }
-
-      if (exception != null)
+      catch (Exception exception)
       {
          EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
       }
@@ -444,7 +430,6 @@ partial class CGigeHandler
       const string DiscoveryDelayAfterBootUpValueName = "DiscoveryDelayAfterBootUp";
       const string UseLinkStatusChangeEvents = "UseLinkStatusChangeEvents";
 
-      Exception exception = null;
       int theError = 0;
       RegistryKey keyServiceParameters = null;
       try
@@ -476,13 +461,10 @@ partial class CGigeHandler
          // then skips every remaining parameter.
          m_ServiceParameters.DiscoveryPeriod = (int)(keyServiceParameters.GetValue(DiscoveryPeriodValueName));
          // convert seconds to milliseconds as required by the Timer interval
-         ServiceParameters parameters = m_ServiceParameters;
-         int discoveryPeriod = parameters.DiscoveryPeriod;
-
          // Int32.MaxValue is kept unscaled, so it stays a very long period instead of overflowing.
          // Example: 30 s becomes 30000 ms. Any value above 2147483 still overflows.
-         if (discoveryPeriod != Int32.MaxValue)
-            parameters.DiscoveryPeriod = discoveryPeriod * 1000;
+         if (m_ServiceParameters.DiscoveryPeriod != Int32.MaxValue)
+            m_ServiceParameters.DiscoveryPeriod *= 1000;
 
          // Added to support LinkStatusChange Discovery proc...
          m_ServiceParameters.LinkStatusChangeDiscoveryPeriodBoost = (int)keyServiceParameters.GetValue(LinkStatusChangeDiscoveryPeriodBoostValueName);
@@ -497,22 +479,17 @@ partial class CGigeHandler
          // With WriteToTimer false the new period is only stored; a running timer keeps its old
          // interval.
          if (WriteToTimer)
-            m_DiscoveryTimer.Interval = (double)m_ServiceParameters.DiscoveryPeriod;
+            m_DiscoveryTimer.Interval = m_ServiceParameters.DiscoveryPeriod;
       }
-      catch (Exception e)
+      catch (Exception exception)
       {
-         exception = e;
-
+         EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
+         theError = -1;
       }
       finally
       {
          if (keyServiceParameters != null)
             keyServiceParameters.Close();
-      }
-      if (exception != null)
-      {
-         EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
-         theError = -1;
       }
 
       // 0 on success, -1 when a parameter could not be read; the error is in the event log.
@@ -632,17 +609,11 @@ partial class CGigeHandler
    //******************************************************************************
    unsafe public void StartTimer()
    {
-      Exception exception = null;
-
       try
       {
          m_DiscoveryTimer.Start();
       }
-      catch (Exception e)
-      {
-         exception = e;
-      }
-      if (exception != null)
+      catch (Exception exception)
       {
          EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
       }
@@ -655,18 +626,11 @@ partial class CGigeHandler
    //******************************************************************************
    unsafe public void StopTimer()
    {
-      Exception exception = null;
-
       try
       {
          m_DiscoveryTimer.Stop();
       }
-      catch (Exception e)
-      {
-         exception = e;
-      }
-
-      if (exception != null)
+      catch (Exception exception)
       {
          EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
       }
@@ -679,8 +643,6 @@ partial class CGigeHandler
    ///******************************************************************************
    public System.TimeSpan GetUpTime()
    {
-      Exception exception = null;
-
       System.TimeSpan upTime = new System.TimeSpan();
 
       try
@@ -705,12 +667,7 @@ partial class CGigeHandler
             }
          }
       }
-      catch (Exception e)
-      {
-         exception = e;
-      }
-
-      if (exception != null)
+      catch (Exception exception)
       {
          EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
       }
@@ -773,12 +730,11 @@ partial class CGigeHandler
    {
       try
       {
-         ManagementEventWatcher cw = m_StatusMediaConnectWatcher;
          // Both watchers are stopped only when both exist, since ConnectStatusMediaHandlers sets
          // or clears them as a pair.
-         if (cw != null && m_StatusMediaDisconnectWatcher != null)
+         if (m_StatusMediaConnectWatcher != null && m_StatusMediaDisconnectWatcher != null)
          {
-            cw.Stop();
+            m_StatusMediaConnectWatcher.Stop();
             m_StatusMediaDisconnectWatcher.Stop();
 
             m_StatusMediaConnectWatcher = null;
