@@ -49,18 +49,14 @@ namespace NorveRen
 
         public void Init()
         {
-            Thread t;
             try
             {
-                {
-                    m_StartedEvent = new AutoResetEvent(false);
-                    m_QuitEvent = new AutoResetEvent(false);
-                    t = new Thread(new ParameterizedThreadStart(NorveRenWinServiceThread));
-                    m_hThread = t;
-                    // The service instance is passed in, because the thread procedure is static
-                    // and reads the events through it.
-                    t.Start(this);
-                }
+                m_StartedEvent = new AutoResetEvent(false);
+                m_QuitEvent = new AutoResetEvent(false);
+                m_hThread = new Thread(new ParameterizedThreadStart(NorveRenWinServiceThread));
+                // The service instance is passed in, because the thread procedure is static
+                // and reads the events through it.
+                m_hThread.Start(this);
             }
             catch (Exception e)
             {
@@ -70,8 +66,6 @@ namespace NorveRen
 
         public static void NorveRenWinServiceThread(object Obj)
         {
-            ThreadInterruptedException threadInterruptedException = null;
-            Exception exception3 = null;
             NorveRenWinService service = (NorveRenWinService)Obj;
             try
             {
@@ -110,13 +104,11 @@ namespace NorveRen
             }
             catch (System.Threading.ThreadInterruptedException exception)
             {
-                threadInterruptedException = exception;
-                EventLog.WriteEntry("NorveRen", threadInterruptedException.ToString(), EventLogEntryType.Error);
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                exception3 = exception2;
-                EventLog.WriteEntry("NorveRen", exception3.ToString(), EventLogEntryType.Error);
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
         }
 
@@ -124,7 +116,7 @@ namespace NorveRen
 
         public static Boolean IsServiceRunning(string ServiceName)
         {
-            bool flag = false;
+            bool running = false;
             try
             {
                 ServiceController[] services = ServiceController.GetServices();
@@ -140,7 +132,7 @@ namespace NorveRen
                         {
                             break;
                         }
-                        flag = true;
+                        running = true;
                         break;
                     }
                 }
@@ -149,7 +141,7 @@ namespace NorveRen
             {
                 EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
-            return flag;
+            return running;
         }
 
 
@@ -163,9 +155,9 @@ namespace NorveRen
             {
                 EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                EventLog.WriteEntry("NorveRen", exception2.ToString(), EventLogEntryType.Error);
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
         }
 
@@ -173,8 +165,7 @@ namespace NorveRen
         public void DoListen()
         {
             TcpListener tcpListener = null;
-            bool flag = false;
-            ThreadInterruptedException exException = null;
+            bool listening = false;
 
 
             bool bResult = false;
@@ -186,7 +177,7 @@ namespace NorveRen
             try
             {
                 tcpListener.Start();
-                flag = true;
+                listening = true;
                 while (true)
                 {
                     if (tcpListener.Pending())
@@ -248,20 +239,19 @@ namespace NorveRen
             }
             catch (ThreadInterruptedException exception)
             {
-                exException = exception;
-                if ((tcpListener != null) && flag)
+                if ((tcpListener != null) && listening)
                 {
                     tcpListener.Stop();
-                    flag = false;
+                    listening = false;
                 }
-                EventLog.WriteEntry("NorveRen", exException.ToString(), EventLogEntryType.Error);
-                // Rethrown for ListenTcp to log as well. The listener is stopped here and flag
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
+                // Rethrown for ListenTcp to log as well. The listener is stopped here and listening
                 // cleared, so the finally block does not stop it twice.
-                throw exException;
+                throw exception;
             }
             finally
             {
-                if ((tcpListener != null) && flag)
+                if ((tcpListener != null) && listening)
                 {
                     tcpListener.Stop();
                 }
@@ -300,7 +290,6 @@ namespace NorveRen
         protected void Cleanup()
         {
             int nLoopCount;
-            Exception exception = null;
             try
             {
                 nLoopCount = 0;
@@ -354,9 +343,8 @@ namespace NorveRen
                     Console.WriteLine("Done!");
                 }
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                exception = exception2;
                 EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
         }
@@ -364,8 +352,6 @@ namespace NorveRen
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus)
         {
             bool bOnPowerEvent = true;
-            Exception exceptionDebug = null;
-
             try
             {
 
@@ -425,10 +411,9 @@ namespace NorveRen
                 // 0x8000 marks any status not listed above.
                 m_PowerEventsReceived = m_PowerEventsReceived | 0x8000;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                exceptionDebug = exception2;
-                EventLog.WriteEntry("NorveRen", exceptionDebug.ToString(), EventLogEntryType.Error);
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
 
             // bOnPowerEvent is never set to false, so every suspend query is granted.
@@ -451,7 +436,6 @@ namespace NorveRen
 
         protected override void OnPause()
         {
-            Exception exceptionDebug = null;
             try
             {
                 m_GigeHandler.StopTimer();
@@ -465,16 +449,14 @@ namespace NorveRen
                 }
                 m_CommandThread = null;
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                exceptionDebug = exception2;
-                EventLog.WriteEntry("NorveRen", exceptionDebug.ToString(), EventLogEntryType.Error);
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
         }
 
         protected override void OnContinue()
         {
-            Exception exceptionDebug = null;
             try
             {
                 // Must come before the new thread starts. The event is still set from OnPause and
@@ -490,10 +472,9 @@ namespace NorveRen
                 }
                 m_GigeHandler.StartTimer();
             }
-            catch (Exception exception2)
+            catch (Exception exception)
             {
-                exceptionDebug = exception2;
-                EventLog.WriteEntry("NorveRen", exceptionDebug.ToString(), EventLogEntryType.Error);
+                EventLog.WriteEntry("NorveRen", exception.ToString(), EventLogEntryType.Error);
             }
         }
 
